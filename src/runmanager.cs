@@ -389,7 +389,7 @@ namespace Voidforged
             for (int i = 0; i < n; i++)
             {
                 Vector3 jitter = new Vector3(Random.Range(-0.5f, 0.5f), 0f, Random.Range(-0.5f, 0.5f));
-                Orbs.Add(LootOrb.Create(e.transform.position + jitter, per, _entityRoot));
+                LootOrb.Create(e.transform.position + jitter, per, _entityRoot);
             }
 
             if (e.kind == Enemy.Kind.Warden)
@@ -398,7 +398,7 @@ namespace Voidforged
                 for (int i = 0; i < 12; i++)
                 {
                     Vector3 jitter = Random.insideUnitSphere * 2.5f; jitter.y = 0;
-                    Orbs.Add(LootOrb.Create(e.transform.position + jitter, 6f, _entityRoot));
+                    LootOrb.Create(e.transform.position + jitter, 6f, _entityRoot);
                 }
             }
             else
