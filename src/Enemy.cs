@@ -90,6 +90,8 @@ namespace Voidforged
             _shotTimer -= dt;
             Vector3 to = pc.transform.position - transform.position; to.y = 0f;
             float dist = to.magnitude;
+            // Touching the ship's 0.55 hull.
+            float reach = radius + 0.55f;
             var arena = GameBootstrap.Arena;
             bool sight = arena.LineOfSight(transform.position, pc.transform.position);
 
@@ -110,13 +112,15 @@ namespace Voidforged
                 dir = dist < SpitterKeepOff - 1.5f ? -to / Mathf.Max(0.001f, dist) : Vector3.zero;
 
             Vector3 step = dir * speed * dt;
+            // In sight, a body stops at the hull rather than pushing into the ship.
+            if (sight && dist - reach < speed * dt) step = dir * Mathf.Max(0f, dist - reach);
             // Bodies wider than a lane collide as if 0.9 wide, so the Warden and elite Brutes fit
             // the 2-unit gaps the flow field sends them through.
             float r = Mathf.Min(radius, 0.9f);
             transform.position = arena.Move(transform.position, step, r);
             if (dir.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(dir);
 
-            if (contactDamage > 0f && dist < radius + 0.55f && _hitCooldown <= 0f)
+            if (contactDamage > 0f && dist <= reach + 0.05f && _hitCooldown <= 0f)
             {
                 pc.TakeDamage(contactDamage);
                 _hitCooldown = 0.7f;

@@ -21,6 +21,8 @@ namespace UnityEngine
         const int Awake = 0, Start = 1, Update = 2, LateUpdate = 3, OnGUI = 4, OnDestroy = 5;
 
         static bool _click;
+        // Where the queued click was made: the mouse may move on before its frame runs.
+        static Vector2 _clickAt;
         // True during the repaint pass, the only one whose labels are recorded.
         internal static bool _painting;
 
@@ -73,7 +75,7 @@ namespace UnityEngine
             if (_click)
             {
                 _click = false;
-                Event.current = new Event { type = EventType.MouseDown, button = 0, mousePosition = Input._mouse };
+                Event.current = new Event { type = EventType.MouseDown, button = 0, mousePosition = _clickAt };
                 Pass(scripts, OnGUI);
             }
             Labels.Clear();
@@ -107,6 +109,7 @@ namespace UnityEngine
         public static void Click(float x, float y)
         {
             MoveMouse(x, y);
+            _clickAt = new Vector2(x, y);
             _click = true;
         }
 

@@ -95,7 +95,8 @@ namespace Voidforged.Tests
             var chaser = Place(Enemy.Kind.Chaser, 14f, 0f);
             chaser.hp = 1e6f;
             Assert.False(GameBootstrap.Arena.LineOfSight(chaser.transform.position, Ship.transform.position));
-            Assert.True(RunUntil(() => (chaser.transform.position - Ship.transform.position).magnitude < 1.3f, 8f));
+            // It ends touching the hull: 0.55 + 0.55 apart on the ground.
+            Assert.True(RunUntil(() => Vector3.Distance(chaser.transform.position, GameBootstrap.Arena.PlayerSpawn) < 1.15f, 8f));
         }
 
         [Fact]
