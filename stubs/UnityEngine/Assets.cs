@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         public Vector3[] vertices;
         public int[] triangles;
-        public Vector2[] uv;
 
         // Normals and bounds only feed the renderer.
         public void RecalculateNormals() { }
@@ -28,12 +27,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh ??= new Mesh();
-            set => sharedMesh = value;
-        }
     }
 
     /// <summary>Draws an object's mesh with a material; here it only keeps its settings.</summary>
@@ -54,33 +47,16 @@ namespace UnityEngine
     /// <summary>A shader with its property values.</summary>
     public sealed class Material : Object
     {
-        readonly Dictionary<string, object> _props;
+        readonly Dictionary<string, object> _props = new Dictionary<string, object>();
 
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-            _props = new Dictionary<string, object>();
-        }
+        // The shader only matters to a renderer.
+        public Material(Shader shader) { }
 
-        public Material(Material source)
-        {
-            name = source.name;
-            shader = source.shader;
-            renderQueue = source.renderQueue;
-            _props = new Dictionary<string, object>(source._props);
-        }
-
-        public Shader shader { get; }
         public int renderQueue { get; set; } = 2000;
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
+        public Color color { set => SetColor("_Color", value); }
 
         public void SetColor(string name, Color value) => _props[name] = value;
-        public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
         public void SetFloat(string name, float value) => _props[name] = value;
 
         // Keywords only select shader variants.
@@ -96,7 +72,6 @@ namespace UnityEngine
         static Camera _main;
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public Color backgroundColor { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 
@@ -105,12 +80,13 @@ namespace UnityEngine
         {
             get
             {
-                if (_main == null || !_main.isActiveAndEnabled) _main = Host.All<Camera>().Find(c => c.isActiveAndEnabled);
+                if (_main == null || !_main.Live) _main = Host.All<Camera>().Find(c => c.Live);
                 return _main;
             }
         }
 
         internal static void Forget() => _main = null;
+        bool Live => enabled && gameObject.activeInHierarchy;
 
         // Screen pixels (origin bottom-left) to a ray from the near plane through that point.
         public Ray ScreenPointToRay(Vector3 p)
@@ -119,12 +95,12 @@ namespace UnityEngine
             float tx = ty * Screen.width / Screen.height;
             var local = new Vector3((p.x / Screen.width * 2f - 1f) * tx, (p.y / Screen.height * 2f - 1f) * ty, 1f);
             Quaternion rot = transform.rotation;
-            return new Ray(transform.position + rot * (local * nearClipPlane), rot * local);
+            return new Ray(transform.position, rot * local);
         }
     }
 
     /// <summary>The kinds of light.</summary>
-    public enum LightType { Directional, Point, Spot }
+    public enum LightType { Directional, Point }
 
     /// <summary>A light source; kept for its settings only.</summary>
     public sealed class Light : Behaviour
@@ -167,7 +143,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void SetPixels32(Color32[] colors)
         {
@@ -185,31 +160,19 @@ namespace UnityEngine
     {
         float[] _data;
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
+        int _channels;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip
         {
             name = name,
-            samples = lengthSamples,
-            channels = channels,
-            frequency = frequency,
+            _channels = channels,
             _data = new float[lengthSamples * channels],
         };
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            int at = offsetSamples * channels;
+            int at = offsetSamples * _channels;
             Array.Copy(data, 0, _data, at, Math.Min(data.Length, _data.Length - at));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
             return true;
         }
     }
@@ -217,15 +180,7 @@ namespace UnityEngine
     /// <summary>Plays clips; silent here, as there is no audio device.</summary>
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
-
-        public void Play() { }
-        public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine
         public static GUISkin skin { get; internal set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             if (Host._painting) Host.Labels.Add((position, text));
@@ -57,13 +55,13 @@ namespace UnityEngine
     }
 
     /// <summary>Font weight and slant.</summary>
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     /// <summary>Where text sits inside its rect.</summary>
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
     /// <summary>Kinds of GUI event.</summary>
-    public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, Repaint, Layout, Used }
+    public enum EventType { MouseDown, Repaint, Used }
 
     /// <summary>The GUI event being handled by the current OnGUI pass.</summary>
     public sealed class Event

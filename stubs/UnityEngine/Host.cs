@@ -58,7 +58,6 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
-            Time.frameCount++;
 
             // Scripts added during this frame wait for the next one.
             _scripts.RemoveAll(s => s._dead);
@@ -138,7 +137,6 @@ namespace UnityEngine
             _painting = false;
             Time.deltaTime = Time.time = Time.unscaledDeltaTime = Time.unscaledTime = 0f;
             Time.timeScale = 1f;
-            Time.frameCount = 0;
             Input.Clear();
             Event.current = null;
             GUI.color = Color.white;

@@ -41,7 +41,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object other ? this == other : o == null && _dead;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().Name + ")";
     }
 
     /// <summary>A thing in the scene: a transform plus the components added to it.</summary>
@@ -50,8 +49,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         // Marked by DontDestroyOnLoad: survives a scene load with its children.
         internal bool _keep;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -107,7 +104,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>Base of the game's scripts; the host calls their Awake, Start, Update, LateUpdate, OnGUI and OnDestroy.</summary>
@@ -135,8 +131,6 @@ namespace UnityEngine
 
         public Transform parent => _parent;
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
 
         public Transform Find(string name)
         {
@@ -160,8 +154,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         // A point in this transform's space to world space: scale, rotate, offset, then up the chain.
         Vector3 ToWorld(Vector3 p)
@@ -176,8 +168,6 @@ namespace UnityEngine
             p = Quaternion.Inverse(localRotation) * (p - localPosition);
             return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

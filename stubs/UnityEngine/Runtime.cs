@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Keyboard keys and mouse buttons.</summary>
@@ -30,7 +29,7 @@ namespace UnityEngine
     /// <summary>Key and mouse state of the current frame, fed by the host.</summary>
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>(), _down = new HashSet<KeyCode>();
         // Presses (true) and releases (false) waiting for the next frame.
         internal static readonly List<(KeyCode key, bool press)> _queued = new List<(KeyCode, bool)>();
         // GUI pixels, origin top-left.
@@ -38,7 +37,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => _held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
 
         // Screen pixels with the origin bottom-left.
         public static Vector3 mousePosition => new Vector3(_mouse.x, Screen.height - _mouse.y, 0f);
@@ -47,11 +45,10 @@ namespace UnityEngine
         internal static void Step()
         {
             _down.Clear();
-            _up.Clear();
             foreach (var (key, press) in _queued)
             {
                 if (press && _held.Add(key)) _down.Add(key);
-                else if (!press && _held.Remove(key)) _up.Add(key);
+                else if (!press) _held.Remove(key);
             }
             _queued.Clear();
         }
@@ -60,7 +57,6 @@ namespace UnityEngine
         {
             _held.Clear();
             _down.Clear();
-            _up.Clear();
             _queued.Clear();
         }
     }
@@ -79,18 +75,10 @@ namespace UnityEngine
 
         static string FilePath => Path.Combine(Application.persistentDataPath, "prefs.txt");
 
-        public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) =>
             _values.TryGetValue(key, out var s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : defaultValue;
 
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) =>
-            _values.TryGetValue(key, out var s) && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-
         public static void SetInt(string key, int value) => _values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static void SetFloat(string key, float value) => _values[key] = value.ToString("R", CultureInfo.InvariantCulture);
-        public static bool HasKey(string key) => _values.ContainsKey(key);
-        public static void DeleteKey(string key) => _values.Remove(key);
 
         public static void Save()
         {
@@ -120,15 +108,12 @@ namespace UnityEngine
         public static bool isDebugBuild => false;
 
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
     }
 
     /// <summary>Facts about the running player.</summary>
     public static class Application
     {
         public static string persistentDataPath { get; internal set; }
-        public static bool isPlaying => true;
     }
 }
 
