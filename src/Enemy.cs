@@ -37,14 +37,12 @@ namespace Voidforged
         public Kind kind;
         public float hp;
         public float radius;
-        public float speed;
-        public float contactDamage;
         public float xpValue;
         public float chaosValue;
         public float lootValue;
-        public bool elite;
 
-        float _hitCooldown, _shotTimer, _fuse = -1f;
+        float _speed, _contactDamage, _hitCooldown, _shotTimer, _fuse = -1f;
+        bool _elite;
         Color _tint;
 
         public static Enemy Create(Kind kind, Vector3 pos, float hpScale, Transform parent, bool elite)
@@ -55,12 +53,12 @@ namespace Voidforged
             go.transform.SetParent(parent, false);
             go.transform.position = pos;
             var e = go.AddComponent<Enemy>();
-            e.kind = kind; e.elite = elite; e._tint = Colors[k];
+            e.kind = kind; e._elite = elite; e._tint = Colors[k];
             // Elites: hp x2.5, size x1.35, xp and loot x3, chaos x2.
             e.hp = s[0] * hpScale * (elite ? 2.5f : 1f);
-            e.speed = s[1];
+            e._speed = s[1];
             e.radius = s[2] * (elite ? 1.35f : 1f);
-            e.contactDamage = s[3];
+            e._contactDamage = s[3];
             e.xpValue = s[4] * (elite ? 3f : 1f);
             e.chaosValue = s[5] * (elite ? 2f : 1f);
             e.lootValue = s[6] * (elite ? 3f : 1f);
@@ -111,18 +109,18 @@ namespace Voidforged
                 // Holds about 9 units off, backing away when crowded.
                 dir = dist < SpitterKeepOff - 1.5f ? -to / Mathf.Max(0.001f, dist) : Vector3.zero;
 
-            Vector3 step = dir * speed * dt;
+            Vector3 step = dir * _speed * dt;
             // In sight, a body stops at the hull rather than pushing into the ship.
-            if (sight && dist - reach < speed * dt) step = dir * Mathf.Max(0f, dist - reach);
+            if (sight && dist - reach < _speed * dt) step = dir * Mathf.Max(0f, dist - reach);
             // Bodies wider than a lane collide as if 0.9 wide, so the Warden and elite Brutes fit
             // the 2-unit gaps the flow field sends them through.
             float r = Mathf.Min(radius, 0.9f);
             transform.position = arena.Move(transform.position, step, r);
             if (dir.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(dir);
 
-            if (contactDamage > 0f && dist <= reach + 0.05f && _hitCooldown <= 0f)
+            if (_contactDamage > 0f && dist <= reach + 0.05f && _hitCooldown <= 0f)
             {
-                pc.TakeDamage(contactDamage);
+                pc.TakeDamage(_contactDamage);
                 _hitCooldown = 0.7f;
             }
             if (kind == Kind.Spitter && _shotTimer <= 0f && sight && dist <= SpitterRange)
@@ -162,7 +160,7 @@ namespace Voidforged
             // The manager reads the position while the transform still stands.
             if (RunManager.I != null) RunManager.I.OnEnemyKilled(this);
             bool big = kind == Kind.Warden;
-            Fx.Burst(transform.position + Vector3.up * radius, elite ? new Color(1f, 0.8f, 0.2f) : _tint, big ? 40 : 10, big ? 14f : 8f, big ? 1.4f : 0.6f, 0.45f);
+            Fx.Burst(transform.position + Vector3.up * radius, _elite ? new Color(1f, 0.8f, 0.2f) : _tint, big ? 40 : 10, big ? 14f : 8f, big ? 1.4f : 0.6f, 0.45f);
             SoundManager.PlayKill(big);
             Destroy(gameObject);
         }
