@@ -31,13 +31,14 @@ namespace Voidforged
         static void Launch()
         {
             var args = System.Environment.GetCommandLineArgs();
-            RunManager.AutoDeploy = System.Array.IndexOf(args, "-vfautodeploy") >= 0;
-            RunManager.AutoPick = System.Array.IndexOf(args, "-vfautopick") >= 0;
-            RunManager.GrantAll = System.Array.IndexOf(args, "-vfgrantall") >= 0;
-            RunManager.PerfLog = System.Array.IndexOf(args, "-vfperf") >= 0;
-            RunManager.GodMode = System.Array.IndexOf(args, "-vfgod") >= 0;
-            RunManager.Stress = System.Array.IndexOf(args, "-vfstress") >= 0;
-            RunManager.AutoAim = System.Array.IndexOf(args, "-vfautoaim") >= 0;
+            System.Func<string, bool> on = name => System.Array.IndexOf(args, name) >= 0;
+            RunManager.AutoDeploy = on("-vfautodeploy");
+            RunManager.AutoPick = on("-vfautopick");
+            RunManager.GrantAll = on("-vfgrantall");
+            RunManager.PerfLog = on("-vfperf");
+            RunManager.GodMode = on("-vfgod");
+            RunManager.Stress = on("-vfstress");
+            RunManager.AutoAim = on("-vfautoaim");
             SceneManager.sceneLoaded += (scene, mode) => new GameObject("GameBootstrap").AddComponent<GameBootstrap>();
         }
 
