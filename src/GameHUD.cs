@@ -293,7 +293,7 @@ namespace Voidforged
             }
             // Any QA switch in RunManager shows a warning, so a non-standard launch is visible on
             // screen.
-            if (RunManager.AutoPick || RunManager.GrantAll || RunManager.GodMode || RunManager.Stress || RunManager.PerfLog)
+            if (RunManager.AutoPick || RunManager.GrantAll || RunManager.GodMode || RunManager.Stress || RunManager.PerfLog || RunManager.AutoAim)
             {
                 var ql = Clone(_tiny, TextAnchor.UpperLeft);
                 ql.normal.textColor = new Color(1f, 0.58f, 0.20f);

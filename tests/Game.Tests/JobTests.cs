@@ -20,19 +20,20 @@ namespace Voidforged.Tests
         [Fact]
         public void ForgeBuysOneRankThatPersists()
         {
-            Meta.Total = 130;
-            Host.Click(484, 318);
-            Host.Frame(1f / 60f);
-            Assert.Equal(10, Meta.Total);
-            Assert.Equal(1, Meta.Rank(ForgeId.Hull));
-            Assert.True(Shows("260 SALV"));
-            Host.Click(484, 318);
-            Host.Frame(1f / 60f);
-            Assert.Equal(1, Meta.Rank(ForgeId.Hull));
+            Meta.Total = 400;
+            for (int i = 0; i < 3; i++)
+            {
+                Host.Click(484, 318);
+                Host.Frame(1f / 60f);
+            }
+            // 120 then 260; the third click, at 450, is broke and buys nothing.
+            Assert.Equal(20, Meta.Total);
+            Assert.Equal(2, Meta.Rank(ForgeId.Hull));
+            Assert.True(Shows("450 SALV"));
             Launch();
-            Assert.Equal(10, Meta.Total);
-            Assert.Equal(1, Meta.Rank(ForgeId.Hull));
-            Assert.True(Shows("BANKED SALVAGE  10"));
+            Assert.Equal(20, Meta.Total);
+            Assert.Equal(2, Meta.Rank(ForgeId.Hull));
+            Assert.True(Shows("BANKED SALVAGE  20"));
         }
 
         [Fact]
@@ -63,7 +64,9 @@ namespace Voidforged.Tests
             Host.Press(KeyCode.Space);
             Host.Frame(1f / 60f);
             Assert.True(Ship.IsInvulnerable);
-            Host.Run(0.3f);
+            Host.Run(0.2f);
+            Assert.True(!Ship.IsDashing && Ship.IsInvulnerable);
+            Host.Run(0.1f);
             Assert.True(Ship.DashCooldownRemaining > 0.8f);
             // A walk of the same 0.32 s covers 2.2 units.
             Assert.True(from - Ship.transform.position.x > 2f * 7f * 0.32f);
@@ -74,14 +77,23 @@ namespace Voidforged.Tests
         public void BoltsFireAtTheAimAndTheMouseSteersIt()
         {
             Deploy();
-            var brute = Place(Enemy.Kind.Brute, 0f, 8f);
+            var brute = Place(Enemy.Kind.Brute, 0f, -8f);
             Host.Run(0.3f);
-            Assert.True(Ship.AimDir.z > 0.99f);
+            Assert.True(Ship.AimDir.z < -0.99f);
             Assert.True(brute.hp < 70f);
+            brute.hp = 1e6f;
             Host.MoveMouse(1300, 450);
             Host.Run(0.1f);
             Assert.True(Ship.MouseAim);
             Assert.True(Ship.AimDir.x > 0.99f);
+            // A little off the line to an enemy, the aim still locks on it.
+            var east = Place(Enemy.Kind.Brute, 8f, 0f);
+            east.hp = 1e6f;
+            Host.MoveMouse(1300, 480);
+            Ship.Projectiles = 3;
+            Host.Run(0.5f);
+            Assert.Same(east, Ship.AimTarget);
+            Assert.Equal(3, Host.All<Projectile>().Select(b => Mathf.RoundToInt(b.dir.z * 100f)).Distinct().Count());
         }
 
         [Fact]
@@ -122,11 +134,19 @@ namespace Voidforged.Tests
             Assert.Equal(0f, Time.timeScale);
             Assert.Equal(3, Rm.Offer.Select(o => o.Id).Distinct().Count());
             Assert.True(Shows("SYSTEM UPGRADE"));
+            Assert.Contains("LEVELUP open", Trace());
+            Rm.Offer[1].Id = UpgradeId.Pierce;
+            // A key held from before the pause picks nothing in the first half second.
+            Host.Press(KeyCode.Alpha2);
+            Host.Frame(1f / 60f);
+            Assert.Equal(RunState.LevelUp, Rm.State);
+            Host.Release(KeyCode.Alpha2);
             Host.Run(0.6f);
             Host.Press(KeyCode.Alpha2);
             Host.Frame(1f / 60f);
             Assert.Equal(RunState.Running, Rm.State);
             Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(1, Ship.Pierce);
             Assert.Contains("CHOOSE #1", Trace());
             string label;
             Ship.ApplyUpgrade(UpgradeId.OrbitalSentry, out label);
@@ -141,6 +161,7 @@ namespace Voidforged.Tests
             Rm.Chaos = 79.5f;
             Place(Enemy.Kind.Chaser, 0f, 5f);
             Assert.True(RunUntil(() => Rm.WardenSpawned, 2f));
+            Assert.NotEmpty(Host.All<Telegraph>());
             Place(Enemy.Kind.Chaser, 0f, -4f);
             Host.Run(1f);
             var wardens = Rm.Enemies.Where(e => e != null && e.kind == Enemy.Kind.Warden).ToList();
@@ -155,14 +176,18 @@ namespace Voidforged.Tests
         [Fact]
         public void ExtractionInAnOpenWindowBanksTheHaul()
         {
+            Meta.Total = 100;
             Deploy();
             RunManager.GodMode = true;
             Rm.SalvageCarried = 42.4f;
             Rm.RunTime = 50f;
             Ship.transform.position = GameBootstrap.Arena.PadSpawn;
+            Host.Run(0.5f);
+            Assert.Equal(0f, GameBootstrap.I.Extraction.Progress);
+            Assert.Contains("WINDOW open", Trace());
             Host.Press(KeyCode.E);
             Assert.True(RunUntil(() => Rm.State == RunState.Extracted, 4f));
-            Assert.Equal(42, Meta.Total);
+            Assert.Equal(142, Meta.Total);
             Assert.Equal(42, Meta.Best);
             Assert.True(Shows("EXTRACTED"));
         }
@@ -171,13 +196,14 @@ namespace Voidforged.Tests
         public void DeathBanksOnlyTheInsuredFraction()
         {
             PlayerPrefs.SetInt("vf_forge_" + (int)ForgeId.Insurance, 1);
+            Meta.Total = 100;
             Deploy();
             Host.Run(0.7f);
             Rm.SalvageCarried = 47f;
             Ship.TakeDamage(500f);
             Host.Frame(1f / 60f);
             Assert.Equal(RunState.Dead, Rm.State);
-            Assert.Equal(11, Meta.Total);
+            Assert.Equal(111, Meta.Total);
             Assert.Equal(0, Meta.Best);
             Assert.True(Shows("HULL BREACH"));
         }
@@ -198,6 +224,11 @@ namespace Voidforged.Tests
             Assert.Equal(2, Meta.Runs);
             Host.Run(0.7f);
             Ship.TakeDamage(500f);
+            Host.Click(641, 526);
+            Host.Run(0.1f);
+            Assert.Equal(RunState.Running, Rm.State);
+            Host.Run(0.7f);
+            Ship.TakeDamage(500f);
             Host.Click(959, 526);
             Host.Run(0.1f);
             Assert.Equal(RunState.Hangar, Rm.State);
@@ -208,9 +239,13 @@ namespace Voidforged.Tests
         public void HudShowsTheRun()
         {
             Deploy();
+            Ship.Hp = 73f;
             Host.Frame(1f / 60f);
-            foreach (var s in new[] { "HULL INTEGRITY", "100 / 100", "RUN TIME", "CHAOS", "SALVAGE CARRIED", "AUGMENT LV 1", "PHASE DASH", "EXTRACTION LOCKED", "DOCKING PAD", "WASD MOVE" })
+            foreach (var s in new[] { "HULL INTEGRITY", "73 / 100", "RUN TIME", "CHAOS", "SALVAGE CARRIED", "AUGMENT LV 1", "PHASE DASH", "EXTRACTION LOCKED", "DOCKING PAD", "WASD MOVE" })
                 Assert.True(Shows(s), s);
+            Rm.RunTime = 17f;
+            Host.Frame(1f / 60f);
+            Assert.False(Shows("WASD MOVE"));
         }
 
         [Fact]
@@ -248,6 +283,7 @@ namespace Voidforged.Tests
             Assert.Contains("via AUTOPICK", output);
             Assert.Contains("QA HOOKS ACTIVE", output);
             Assert.Contains("RUN TIME", output);
+            Assert.DoesNotContain("HULL BREACH", output);
         }
 
         [Fact]

@@ -56,6 +56,14 @@ namespace Voidforged.Tests
             Assert.Equal(2.6f, s.ExplodeRadius, 3);
             Assert.Equal(3, s.ChainTargets);
             Assert.Equal(1.1f, s.LifestealPerKill, 3);
+            Rm.AddOrbValue(1.5f);
+            Assert.Equal(1.77f, Rm.SalvageCarried, 3);
+            // A kill repairs 1.1 hull and detonates on a neighbour.
+            s.Hp = 50f;
+            var neighbour = Place(Enemy.Kind.Brute, 2f, -10f);
+            Place(Enemy.Kind.Brute, 0f, -10f).TakeDamage(1e6f, false);
+            Assert.Equal(51.1f, s.Hp, 3);
+            Assert.True(neighbour.hp < 70f);
             Ship.ApplyUpgrade(UpgradeId.OrbitalSentry, out label);
             Assert.Single(Host.All<Drone>());
             // The drone fights: with the ship's own guns still, bolts still fly at an enemy in reach.
@@ -64,6 +72,9 @@ namespace Voidforged.Tests
             Place(Enemy.Kind.Brute, 0f, 8f).hp = 1e6f;
             Host.Run(0.1f);
             Assert.NotEmpty(Host.All<Projectile>());
+            Ship.enabled = true;
+            Host.Run(0.5f);
+            Assert.Contains(Host.All<Projectile>(), b => b.pierce == 1);
         }
 
         [Fact]
@@ -125,14 +136,16 @@ namespace Voidforged.Tests
             RunManager.GodMode = RunManager.AutoPick = true;
             Deploy();
             Host.Run(20f);
-            string early = Trace();
-            Assert.Contains("first kind=Chaser", early);
-            Assert.DoesNotContain("kind=Spitter", early);
-            Assert.DoesNotContain("kind=Bomber", early);
-            Assert.DoesNotContain("kind=Flayer", early);
+            Assert.Contains("first kind=Chaser", Trace());
             Rm.RunTime = 200f;
             Host.Run(15f);
-            foreach (var k in new[] { "Brute", "Spitter", "Bomber", "Flayer" }) Assert.Contains("first kind=" + k, Trace());
+            // Each kind's first spawn comes after its gate: Spitter 25 s, Bomber 45 s, Flayer 75 s.
+            foreach (var (k, gate) in new[] { ("Brute", 0f), ("Spitter", 25f), ("Bomber", 45f), ("Flayer", 75f) })
+            {
+                string line = Trace().Split('\n').Single(l => l.Contains("first kind=" + k));
+                Assert.True(float.Parse(line.Split(" t=")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture) > gate, line);
+            }
+            Assert.Contains("SPAWN first elite", Trace());
         }
 
         [Fact]
@@ -149,6 +162,7 @@ namespace Voidforged.Tests
             Assert.DoesNotContain(UpgradeId.VampiricPlating, at350);
             var at1100 = Seen(1100);
             Assert.Contains(UpgradeId.VampiricPlating, at1100);
+            Assert.DoesNotContain(UpgradeId.OrbitalSentry, Seen(1099));
             Assert.Contains(UpgradeId.OrbitalSentry, at1100);
         }
 
@@ -188,6 +202,8 @@ namespace Voidforged.Tests
             Vector3 walker = new Vector3(14f, 0f, 0f);
             for (int i = 0; i < 60 && a.PathCells(walker) > 0; i++) walker = a.Move(walker, a.FlowDir(walker) * 0.5f, 0.55f);
             Assert.Equal(0, a.PathCells(walker));
+            // Beside the bar's end the way turns the corner, never cuts it.
+            Assert.Equal(0f, a.FlowDir(new Vector3(12f, 0f, 4f)).x);
             Assert.False(a.LineOfSight(Vector3.zero, new Vector3(14f, 0f, 0f)));
             Assert.True(a.LineOfSight(Vector3.zero, a.PadSpawn));
             Assert.False(a.WalkableAt(new Vector3(10f, 0f, 0f)));
@@ -198,12 +214,18 @@ namespace Voidforged.Tests
         }
 
         [Fact]
-        public void BomberBlastsWithoutLootAndSpitterShoots()
+        public void SwarmHurtsByContactBlastAndBolt()
         {
             Deploy();
             Host.Run(0.7f);
             Rm.enabled = false;
             Ship.enabled = false;
+            var chaser = Place(Enemy.Kind.Chaser, 0f, 2f);
+            chaser.hp = 1e6f;
+            Host.Run(0.5f);
+            Assert.Equal(92f, Ship.Hp);
+            Object.Destroy(chaser.gameObject);
+            Ship.Hp = 100f;
             var bomber = Place(Enemy.Kind.Bomber, 0f, 4f);
             Host.Frame(1f / 60f);
             Assert.True(RunUntil(() => bomber == null, 1.5f));
