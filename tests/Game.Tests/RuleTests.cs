@@ -241,12 +241,14 @@ namespace Voidforged.Tests
         [Fact]
         public void QaSwitchesDoWhatTheirCommentsSay()
         {
-            RunManager.GrantAll = RunManager.PerfLog = RunManager.AutoAim = RunManager.Stress = RunManager.GodMode = true;
+            RunManager.AutoAim = true;
+            Host.Frame(1f / 60f);
+            Assert.True(Shows("QA HOOKS ACTIVE"));
+            RunManager.GrantAll = RunManager.PerfLog = RunManager.Stress = RunManager.GodMode = true;
             Deploy();
             Assert.True(Ship.HasDrone && Ship.Pierce == 1 && Ship.ChainTargets == 3);
             Host.MoveMouse(1300, 450);
             Host.Run(2f);
-            Assert.True(Shows("QA HOOKS ACTIVE"));
             Assert.False(Ship.MouseAim);
             // Stress: a wave of three every 0.45 s, against one enemy a second.
             Assert.True(Rm.Enemies.Count + Rm.Kills >= 9);
