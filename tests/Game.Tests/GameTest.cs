@@ -37,6 +37,8 @@ namespace Voidforged.Tests
             Host.Reset();
             Console.SetOut(_out);
             Directory.Delete(Data, true);
+            // The stand-in logs a script's exception and plays on, as Unity does; a test does not.
+            Assert.DoesNotContain("Exception", Log.ToString());
         }
 
         protected static RunManager Rm { get { return RunManager.I; } }
