@@ -120,21 +120,20 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     /// <summary>How a scene is loaded.</summary>
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     /// <summary>A scene of the build.</summary>
     public struct Scene
     {
-        internal Scene(int buildIndex, string name) { this.buildIndex = buildIndex; this.name = name; }
+        internal Scene(int buildIndex) { this.buildIndex = buildIndex; }
 
         public int buildIndex { get; }
-        public string name { get; }
     }
 
     /// <summary>The game has one scene; loading it again rebuilds it at the end of the frame.</summary>
     public static class SceneManager
     {
-        internal static readonly Scene Main = new Scene(0, "Main");
+        internal static readonly Scene Main = new Scene(0);
         internal static bool _pending;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
