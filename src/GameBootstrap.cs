@@ -71,12 +71,9 @@ namespace Voidforged
             var ship = new GameObject("Ship");
             ship.transform.position = Arena.PlayerSpawn + Vector3.up * 0.95f;
             Block("Hull", Vector3.zero, new Vector3(0.9f, 0.35f, 1.3f), MakeMat(new Color(0.55f, 0.62f, 0.7f), 0f, 0.7f, 0.6f)).transform.SetParent(ship.transform, false);
-            var core = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            core.name = "Core";
-            KillCollider(core);
+            var core = Block("Core", Vector3.zero, Vector3.one * 0.34f, MakeMat(new Color(0.35f, 0.95f, 1f), 2.5f, 0f, 0.5f), PrimitiveType.Sphere);
             core.transform.SetParent(ship.transform, false);
             core.transform.localPosition = new Vector3(0f, 0.25f, 0f);
-            core.GetComponent<MeshRenderer>().sharedMaterial = MakeMat(new Color(0.35f, 0.95f, 1f), 2.5f, 0f, 0.5f);
             GlowSprite.Attach(ship.transform, Vector3.zero, new Color(0.35f, 0.95f, 1f), 2.6f, 1f);
             ship.AddComponent<PlayerController>();
 
