@@ -14,11 +14,11 @@ namespace Voidforged
         // hp, speed, radius, contact damage, xp, chaos, loot: a row per Kind, in its order.
         static readonly float[][] Stats =
         {
-            new[] { 22f, 4.2f, 0.55f, 8f, 1f, 1f, 1.5f },
-            new[] { 26f, 3.2f, 0.6f, 6f, 2f, 2f, 2.5f },
-            new[] { 18f, 5.0f, 0.55f, 0f, 2f, 2f, 2f },
-            new[] { 30f, 5.4f, 0.6f, 12f, 3f, 3f, 3f },
-            new[] { 70f, 2.6f, 0.9f, 16f, 3f, 3f, 4f },
+            new[] { 14f, 4.2f, 0.55f, 4f, 1f, 1f, 1.5f },
+            new[] { 16f, 3.2f, 0.6f, 3f, 2f, 2f, 2.5f },
+            new[] { 12f, 5.0f, 0.55f, 0f, 2f, 2f, 2f },
+            new[] { 20f, 5.4f, 0.6f, 6f, 3f, 3f, 3f },
+            new[] { 45f, 2.6f, 0.9f, 8f, 3f, 3f, 4f },
             new[] { 900f, 2.4f, 1.8f, 25f, 40f, 0f, 30f },
         };
         static readonly Color[] Colors =

@@ -80,7 +80,7 @@ namespace Voidforged.Tests
             var brute = Place(Enemy.Kind.Brute, 0f, -8f);
             Host.Run(0.3f);
             Assert.True(Ship.AimDir.z < -0.99f);
-            Assert.True(brute.hp < 70f);
+            Assert.True(brute.hp < 45f);
             brute.hp = 1e6f;
             Host.MoveMouse(1300, 450);
             Host.Run(0.1f);

@@ -63,7 +63,7 @@ namespace Voidforged.Tests
             var neighbour = Place(Enemy.Kind.Brute, 2f, -10f);
             Place(Enemy.Kind.Brute, 0f, -10f).TakeDamage(1e6f, false);
             Assert.Equal(51.1f, s.Hp, 3);
-            Assert.True(neighbour.hp < 70f);
+            Assert.True(neighbour.hp < 45f);
             Ship.ApplyUpgrade(UpgradeId.OrbitalSentry, out label);
             Assert.Single(Host.All<Drone>());
             // The drone fights: with the ship's own guns still, bolts still fly at an enemy in reach.
@@ -117,7 +117,7 @@ namespace Voidforged.Tests
             var a = Row();
             Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 10f, 1f, 1, 0.3f);
             Host.Run(0.6f);
-            Assert.Equal(new[] { 60f, 60f, 70f }, a.Select(e => e.hp));
+            Assert.Equal(new[] { 35f, 35f, 45f }, a.Select(e => e.hp));
             foreach (var e in a) Object.Destroy(e.gameObject);
             Host.Frame(1f / 60f);
             var b = Row();
@@ -127,7 +127,7 @@ namespace Voidforged.Tests
             Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 10f, 1f, 0, 0.3f);
             Host.Run(0.6f);
             // A crit of 24 on the first, then arcs of 12 to the nearest other and back; the third is 8 away.
-            Assert.Equal(new[] { 34f, 58f, 70f }, b.Select(e => e.hp));
+            Assert.Equal(new[] { 9f, 33f, 45f }, b.Select(e => e.hp));
         }
 
         [Fact]
@@ -223,7 +223,7 @@ namespace Voidforged.Tests
             var chaser = Place(Enemy.Kind.Chaser, 0f, 2f);
             chaser.hp = 1e6f;
             Host.Run(0.5f);
-            Assert.Equal(92f, Ship.Hp);
+            Assert.Equal(96f, Ship.Hp);
             Object.Destroy(chaser.gameObject);
             Ship.Hp = 100f;
             var bomber = Place(Enemy.Kind.Bomber, 0f, 4f);
