@@ -89,8 +89,8 @@ namespace Voidforged
                     _hit.Add(e);
                     SoundManager.PlayHit();
 
-                    // chain lightning: jump to the nearest other living enemies
-                    if (pc != null && pc.ChainTargets > 0 && e != null && e.hp > 0)
+                    // chain lightning: jump to the nearest other living enemies, from killing blows too
+                    if (pc != null && pc.ChainTargets > 0)
                         Chain(hitAt, dmgHit * pc.ChainMult, pc.ChainTargets, e);
 
                     // Pierce counts extra targets: with pierce 0 the first hit ends the bolt, with

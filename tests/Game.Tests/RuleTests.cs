@@ -128,6 +128,14 @@ namespace Voidforged.Tests
             Host.Run(0.6f);
             // A crit of 24 on the first, then arcs of 12 to the nearest other and back; the third is 8 away.
             Assert.Equal(new[] { 9f, 33f, 45f }, b.Select(e => e.hp));
+            foreach (var e in b) Object.Destroy(e.gameObject);
+            Host.Frame(1f / 60f);
+            var c = Row();
+            Ship.CritChance = 0f;
+            Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 50f, 1f, 0, 0.3f);
+            Host.Run(0.6f);
+            // A killing blow still arcs 25 to the next one.
+            Assert.Equal(new[] { 0f, 20f, 45f }, c.Select(e => e.hp));
         }
 
         [Fact]
