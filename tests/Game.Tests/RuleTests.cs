@@ -108,34 +108,27 @@ namespace Voidforged.Tests
             Deploy();
             Rm.enabled = false;
             Ship.enabled = false;
-            Enemy[] Row()
+            Enemy[] row = new Enemy[0];
+            // Clears the last row, places three Brutes and fires one bolt from the west at them.
+            Enemy[] Shoot(float dmg, int pierce)
             {
-                var row = new[] { Place(Enemy.Kind.Brute, -4f, -20f), Place(Enemy.Kind.Brute, 0f, -20f), Place(Enemy.Kind.Brute, 8f, -20f) };
+                foreach (var e in row) Object.Destroy(e.gameObject);
+                Host.Frame(1f / 60f);
+                row = new[] { Place(Enemy.Kind.Brute, -4f, -20f), Place(Enemy.Kind.Brute, 0f, -20f), Place(Enemy.Kind.Brute, 8f, -20f) };
                 foreach (var e in row) e.enabled = false;
+                Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, dmg, 1f, pierce, 0.3f);
+                Host.Run(0.6f);
                 return row;
             }
-            var a = Row();
-            Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 10f, 1f, 1, 0.3f);
-            Host.Run(0.6f);
-            Assert.Equal(new[] { 35f, 35f, 45f }, a.Select(e => e.hp));
-            foreach (var e in a) Object.Destroy(e.gameObject);
-            Host.Frame(1f / 60f);
-            var b = Row();
+            Assert.Equal(new[] { 35f, 35f, 45f }, Shoot(10f, 1).Select(e => e.hp));
             Ship.CritChance = 1f;
             Ship.ChainTargets = 2;
             Ship.ChainMult = 0.5f;
-            Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 10f, 1f, 0, 0.3f);
-            Host.Run(0.6f);
             // A crit of 24 on the first, then arcs of 12 to the nearest other and back; the third is 8 away.
-            Assert.Equal(new[] { 9f, 33f, 45f }, b.Select(e => e.hp));
-            foreach (var e in b) Object.Destroy(e.gameObject);
-            Host.Frame(1f / 60f);
-            var c = Row();
+            Assert.Equal(new[] { 9f, 33f, 45f }, Shoot(10f, 0).Select(e => e.hp));
             Ship.CritChance = 0f;
-            Projectile.Spawn(new Vector3(-6f, 0.95f, -20f), Vector3.right, 24f, 50f, 1f, 0, 0.3f);
-            Host.Run(0.6f);
             // A killing blow still arcs 25 to the next one.
-            Assert.Equal(new[] { 0f, 20f, 45f }, c.Select(e => e.hp));
+            Assert.Equal(new[] { 0f, 20f, 45f }, Shoot(50f, 0).Select(e => e.hp));
         }
 
         [Fact]
