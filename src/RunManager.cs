@@ -99,8 +99,7 @@ namespace Voidforged
             TotalSalvage = Meta.Total;
             BestRunSalvage = Meta.Best;
             Runs = Meta.Runs;
-            var er = new GameObject("Entities");
-            _entityRoot = er.transform;
+            _entityRoot = new GameObject("Entities").transform;
         }
 
         /// <summary>Start a run from the hangar: reset run state, rebuild the arena flow field and apply the forge.</summary>
@@ -118,16 +117,16 @@ namespace Voidforged
             _spawnTimer = 0.7f;
             _seenKinds.Clear();
             _seenElite = false;
-            var arenaBR = GameBootstrap.Arena;
-            if (arenaBR != null)
+            var arena = GameBootstrap.Arena;
+            if (arena != null)
             {
-                var spawnP = PlayerController.I != null ? PlayerController.I.transform.position : arenaBR.PlayerSpawn;
-                arenaBR.RebuildFlow(spawnP);
-                arenaBR.WriteDump(System.IO.Path.Combine(Application.persistentDataPath, "vf-arena.txt"), spawnP);
-                Trace.Log("ARENA name=" + arenaBR.Name + " walkable=" + arenaBR.WalkableCells()
-                    + " reachable=" + arenaBR.ReachableCells()
-                    + " spawn=" + arenaBR.PlayerSpawn.x.ToString("0.0") + "," + arenaBR.PlayerSpawn.z.ToString("0.0")
-                    + " pad=" + arenaBR.PadSpawn.x.ToString("0.0") + "," + arenaBR.PadSpawn.z.ToString("0.0"));
+                var spawn = PlayerController.I != null ? PlayerController.I.transform.position : arena.PlayerSpawn;
+                arena.RebuildFlow(spawn);
+                arena.WriteDump(System.IO.Path.Combine(Application.persistentDataPath, "vf-arena.txt"), spawn);
+                Trace.Log("ARENA name=" + arena.Name + " walkable=" + arena.WalkableCells()
+                    + " reachable=" + arena.ReachableCells()
+                    + " spawn=" + arena.PlayerSpawn.x.ToString("0.0") + "," + arena.PlayerSpawn.z.ToString("0.0")
+                    + " pad=" + arena.PadSpawn.x.ToString("0.0") + "," + arena.PadSpawn.z.ToString("0.0"));
             }
             // Run count is persisted at the start, so a run that never ends still counts.
             Runs++;
@@ -144,9 +143,9 @@ namespace Voidforged
             }
             if (GrantAll && PlayerController.I != null)
             {
-                foreach (UpgradeId gid in System.Enum.GetValues(typeof(UpgradeId)))
+                foreach (UpgradeId id in System.Enum.GetValues(typeof(UpgradeId)))
                 {
-                    string gSummary; PlayerController.I.ApplyUpgrade(gid, out gSummary);
+                    PlayerController.I.ApplyUpgrade(id, out _);
                 }
             }
         }
@@ -319,28 +318,28 @@ namespace Voidforged
         /// walkable cell, preferring one in line of sight.</summary>
         void SpawnWarden(float hpScale)
         {
-            var pcW = PlayerController.I;
-            Vector3 centreW = pcW != null ? pcW.transform.position : Vector3.zero;
-            var arenaW = GameBootstrap.Arena;
+            var pc = PlayerController.I;
+            Vector3 centre = pc != null ? pc.transform.position : Vector3.zero;
+            var arena = GameBootstrap.Arena;
             // Without an arena the Warden uses the ordinary spawn path, with no telegraph or
             // shake.
-            if (arenaW == null) { SpawnKind(Enemy.Kind.Warden, hpScale); return; }
+            if (arena == null) { SpawnKind(Enemy.Kind.Warden, hpScale); return; }
             // Prefer a walkable, line-of-sight cell; falls back to a point ahead of the player
             // when no sampled cell qualifies.
-            Vector3 at = centreW + Vector3.forward * 14f;
+            Vector3 at = centre + Vector3.forward * 14f;
             float bestScore = float.MinValue;
             for (int i = 0; i < 60; i++)
             {
                 float ang = Random.value * Mathf.PI * 2f;
                 float dist = Random.Range(11f, 17f);
-                Vector3 cand = centreW + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
-                if (!arenaW.WalkableAt(cand)) continue;
-                Vector3 snapped = arenaW.NearestWalkable(cand);
-                float d = Vector3.Distance(new Vector3(snapped.x, 0, snapped.z), new Vector3(centreW.x, 0, centreW.z));
+                Vector3 cand = centre + new Vector3(Mathf.Cos(ang) * dist, 0f, Mathf.Sin(ang) * dist);
+                if (!arena.WalkableAt(cand)) continue;
+                Vector3 snapped = arena.NearestWalkable(cand);
+                float d = Vector3.Distance(new Vector3(snapped.x, 0, snapped.z), new Vector3(centre.x, 0, centre.z));
                 // Snapping to the nearest walkable cell can move the point, so the distance is
                 // rechecked against the wider 10 to 18 band.
                 if (d < 10f || d > 18f) continue;
-                bool los = arenaW.LineOfSight(snapped, centreW);
+                bool los = arena.LineOfSight(snapped, centre);
                 // A line-of-sight candidate always beats one without, because the distance penalty
                 // is at most 4.
                 float score = (los ? 100f : 0f) - Mathf.Abs(d - 14f);   // LoS first, then closest to slam ring
@@ -536,9 +535,8 @@ namespace Voidforged
             // Out-of-range indices are ignored, e.g. pressing 3 when only two cards were offered.
             if (index < 0 || index >= Offer.Count) return;
             var pick = Offer[index];
-            string summary;
             if (PlayerController.I != null)
-                PlayerController.I.ApplyUpgrade(pick.Id, out summary);
+                PlayerController.I.ApplyUpgrade(pick.Id, out _);
             ChosenUpgrades++;
             string dt = (Time.unscaledTime - LevelUpShownAt).ToString("0.00");
             Debug.Log("[VOIDFORGED] AUGMENT " + pick.Title + " [" + pick.Rarity + "] via " + source + " (offerAge=" + dt + "s)");
