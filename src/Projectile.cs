@@ -46,8 +46,7 @@ namespace Voidforged
         /// Enemies this bolt has already struck; a piercing bolt skips them so one target cannot
         /// absorb several hits while the bolt passes through it.
         /// </summary>
-        readonly System.Collections.Generic.List<Enemy> _hit =
-            new System.Collections.Generic.List<Enemy>(8);
+        readonly List<Enemy> _hit = new List<Enemy>(8);
 
         void Update()
         {
@@ -122,7 +121,7 @@ namespace Voidforged
             {
                 // Squared search radius, 8 units, kept squared to compare against sqrMagnitude
                 // without a square root.
-                Enemy best = null; float bd = 8f * 8f;
+                Enemy best = null; float bestSq = 8f * 8f;
                 for (int i = 0; i < list.Count; i++)
                 {
                     var e = list[i];
@@ -131,7 +130,7 @@ namespace Voidforged
                     if (e == null || e == prev || e.hp <= 0) continue;
                     Vector3 d = e.transform.position - from; d.y = 0;
                     float sq = d.sqrMagnitude;
-                    if (sq < bd) { bd = sq; best = e; }
+                    if (sq < bestSq) { bestSq = sq; best = e; }
                 }
                 if (best == null) break;
                 var at = best.transform.position;
