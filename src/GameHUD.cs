@@ -338,7 +338,7 @@ namespace Voidforged
             // The amber warning applies only before the warden spawns, once chaos reaches 55 of
             // the 80 shown on the bar.
             bool dangerSoon = !rm.WardenSpawned && rm.Chaos >= 55f;
-            Color chaosCol = rm.WardenSpawned ? Violet : (dangerSoon ? Amber : Violet);
+            Color chaosCol = dangerSoon ? Amber : Violet;
             GUI.Label(new Rect(centre.x + 158f, centre.y + 9f, 150f, 16f), rm.WardenSpawned ? "BREACH: LIVE" : "CHAOS", _tiny);
             // Chaos is shown as a fraction of 80, and Bar clamps it, so values above 80 draw a
             // full bar. After the warden spawns the bar is pinned full.
@@ -472,7 +472,7 @@ namespace Voidforged
             switch (r)
             {
                 case Rarity.Common: return new Color(0.66f, 0.74f, 0.82f);
-                case Rarity.Rare:   return new Color(0.31f, 0.84f, 0.88f);
+                case Rarity.Rare:   return Cyan;
                 default:            return new Color(0.86f, 0.62f, 1.00f);
             }
         }
@@ -523,7 +523,7 @@ namespace Voidforged
 
                 // Rank pips
                 for (int p = 0; p < d.MaxRank; p++)
-                    Fill(new Rect(cell.x + 12f + p * 15f, cell.y + 52f, 11f, 5f), p < rank ? edge : new Color(1f, 1f, 1f, 0.10f));
+                    Fill(new Rect(cell.x + 12f + p * 15f, cell.y + 52f, 11f, 5f), p < rank ? edge : Track);
                 var rankStyle = Clone(_tiny, TextAnchor.LowerRight); rankStyle.fontSize = 12;
                 rankStyle.normal.textColor = max ? Amber : (afford ? Cyan : Dim);
                 GUI.Label(new Rect(cell.x + cw - 12f - 120f, cell.y + 60f, 120f, 20f), max ? "MAX" : cost + " SALV", rankStyle);
@@ -665,14 +665,14 @@ namespace Voidforged
             // run or stops at the hangar.
             if (Button(btn, "REDEPLOY"))   { RunManager.AutoDeploy = true; rm.Restart(); }
             if (Button(btn2, "OPEN THE FORGE")) { RunManager.AutoDeploy = false; rm.Restart(); }
-            var foot2 = Clone(_tinyC, TextAnchor.MiddleCenter); foot2.normal.textColor = Dim;
-            GUI.Label(new Rect(0f, top + 378f, Screen.width, 18f), "REDEPLOY DROPS YOU STRAIGHT BACK IN   ·   THE FORGE SPENDS BANKED SALVAGE", foot2);
+            var foot = Clone(_tinyC, TextAnchor.MiddleCenter); foot.normal.textColor = Dim;
+            GUI.Label(new Rect(0f, top + 378f, Screen.width, 18f), "REDEPLOY DROPS YOU STRAIGHT BACK IN   ·   THE FORGE SPENDS BANKED SALVAGE", foot);
         }
 
-        void StatRow(float x, float y, string label, string value, Color vb)
+        void StatRow(float x, float y, string label, string value, Color valueColor)
         {
             GUI.Label(new Rect(x, y, 320f, 20f), label, _tiny);
-            var v = Clone(_label, TextAnchor.MiddleRight); v.normal.textColor = vb;
+            var v = Clone(_label, TextAnchor.MiddleRight); v.normal.textColor = valueColor;
             GUI.Label(new Rect(x + 320f, y - 4f, 192f, 22f), value, v);
         }
     }
